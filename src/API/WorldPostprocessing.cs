@@ -1,0 +1,5 @@
+using Worldhalla.API.Noise;
+using Worldhalla.API.World;
+
+namespace Worldhalla.API {
+}
