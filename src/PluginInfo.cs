@@ -3,8 +3,6 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using Worldhalla.API;
-using Worldhalla.API.Noise;
-using Worldhalla.API.Utils;
 using Worldhalla.API.World;
 using Worldhalla.Plugin.Core;
 

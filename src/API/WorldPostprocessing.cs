@@ -1,4 +1,3 @@
-using Worldhalla.API.Noise;
 using Worldhalla.API.World;
 
 namespace Worldhalla.API {

@@ -28,7 +28,7 @@ namespace Worldhalla.Plugin.Compat
 
         /// The installed Riverheim if it is older than the minimum version this
         /// plugin reads; otherwise null.
-        public static PluginInfo FindOutdatedRiverheim() => RiverheimGuids
+        public static BepInEx.PluginInfo FindOutdatedRiverheim() => RiverheimGuids
             .Select(guid => Chainloader.PluginInfos.TryGetValue(guid, out var info) ? info : null)
             .FirstOrDefault(info => info != null && info.Metadata.Version < RiverheimMinimum);
     }

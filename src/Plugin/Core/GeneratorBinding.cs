@@ -28,6 +28,14 @@ namespace Worldhalla.Plugin.Core {
     public WorldhallaSettings WorldhallaSettings { get; }
     public ISettings GeneratorSettings { get; }
 
+    public CompatibleGeneratorBinding(RegisteredGenerator generator, WorldhallaSettings worldhallaSettings, ISettings generatorSettings)
+      : base(generator.Guid) {
+
+      Generator = generator;
+      WorldhallaSettings = worldhallaSettings;
+      GeneratorSettings = generatorSettings;
+    }
+
     public bool LegacyFormat {
       get;
       set;

@@ -127,7 +127,7 @@ namespace Worldhalla.Plugin.Core.Patches
             // The out value must be set before an early return; the stock method then overwrites
             // it.
             mask = Color.black;
-            if (GetState(__instance) is not { } state)
+            if (__instance.GetState() is not { } state)
                 return true;
 
             __result = state.GetHeight(biome, wx, wy, out mask);
@@ -140,7 +140,7 @@ namespace Worldhalla.Plugin.Core.Patches
         {
             // Without biome blending the stock height path already calls the patched
             // GetBiomeHeight, so only blending worlds are redirected.
-            if (GetState(__instance) is not { BiomeBlending: true })
+            if (__instance.GetState() is not { BiomeBlending: true })
                 return true;
 
             // Biome None asks the state for a blended height instead of one biome's height.
@@ -155,7 +155,7 @@ namespace Worldhalla.Plugin.Core.Patches
             WorldGenerator __instance, float wx, float wy, out Color mask, ref float __result)
         {
             mask = Color.black;
-            if (GetState(__instance) is not { BiomeBlending: true })
+            if (__instance.GetState() is not { BiomeBlending: true })
                 return true;
 
             __result = __instance.GetBiomeHeight(Heightmap.Biome.None, wx, wy, out mask, false, true);
@@ -166,7 +166,7 @@ namespace Worldhalla.Plugin.Core.Patches
         [HarmonyPatch(nameof(WorldGenerator.GetBiome), typeof(float), typeof(float), typeof(float), typeof(bool))]
         static bool GetBiome(WorldGenerator __instance, float wx, float wy, ref Heightmap.Biome __result)
         {
-            if (GetState(__instance) is not { } state)
+            if (__instance.GetState() is not { } state)
                 return true;
 
             __result = state.GetBiome(wx, wy);
@@ -179,7 +179,7 @@ namespace Worldhalla.Plugin.Core.Patches
         {
             // The stock method is static, so the state is taken from the shared generator
             // instance.
-            if (GetState(WorldGenerator.instance) is not { } state)
+            if (WorldGenerator.instance.GetState() is not { } state)
                 return true;
 
             __result = state.GetForestFactor(pos);
@@ -191,7 +191,7 @@ namespace Worldhalla.Plugin.Core.Patches
         static bool IsAshlands(float x, float y, ref bool __result)
         {
             // A state without geography leaves these region checks to the stock code.
-            if (GetState(WorldGenerator.instance)?.Geography is not { } geography)
+            if (WorldGenerator.instance.GetState()?.Geography is not { } geography)
                 return true;
 
             __result = geography.IsAshlands(x, y);
@@ -202,7 +202,7 @@ namespace Worldhalla.Plugin.Core.Patches
         [HarmonyPatch(nameof(WorldGenerator.IsDeepnorth))]
         static bool IsDeepnorth(float x, float y, ref bool __result)
         {
-            if (GetState(WorldGenerator.instance)?.Geography is not { } geography)
+            if (WorldGenerator.instance.GetState()?.Geography is not { } geography)
                 return true;
 
             __result = geography.IsDeepNorth(x, y);
@@ -213,7 +213,7 @@ namespace Worldhalla.Plugin.Core.Patches
         [HarmonyPatch(nameof(WorldGenerator.GetAshlandsOceanGradient), typeof(float), typeof(float))]
         static bool GetAshlandsOceanGradient(float x, float y, ref float __result)
         {
-            if (GetState(WorldGenerator.instance)?.Geography is not { } geography)
+            if (WorldGenerator.instance.GetState()?.Geography is not { } geography)
                 return true;
 
             __result = geography.GetAshlandsOceanGradient(x, y);
@@ -224,7 +224,7 @@ namespace Worldhalla.Plugin.Core.Patches
         [HarmonyPatch(nameof(WorldGenerator.DeepNorthWaveFade))]
         static bool DeepNorthWaveFade(float wx, float wy, ref double __result)
         {
-            if (GetState(WorldGenerator.instance)?.Geography is not { } geography)
+            if (WorldGenerator.instance.GetState()?.Geography is not { } geography)
                 return true;
 
             __result = geography.GetDeepNorthWaveFade(wx, wy);
@@ -237,7 +237,7 @@ namespace Worldhalla.Plugin.Core.Patches
             WorldGenerator __instance, float wx, float wy, out Color mask, ref float __result)
         {
             mask = Color.black;
-            if (GetState(__instance) is not { } state)
+            if (__instance.GetState() is not { } state)
                 return true;
 
             __result = state.GetHeight(Heightmap.Biome.AshLands, wx, wy, out mask);

@@ -87,7 +87,7 @@ namespace Worldhalla.Plugin.Core.Patches
                 // Legacy files are accepted only when the stored GUID matches the one riverheim
                 // generator; otherwise loading is refused.
                 var guid = package.ReadString();
-                if (guid != "dev.weldetia.riverheim.stable")
+                if (guid != Plugin.Compat.RiverheimMigration.GUID_RELEASE_STABLE)
                 {
                     Logger.LogInfo($"Found a legacy world '{name}', but it has incorrect worldgen GUID '{guid}'");
                     return false;

@@ -72,9 +72,8 @@ namespace Worldhalla.Plugin.UI.CreateWorld
             bool generating = IsRevealed && (phase == WorldPreview.Phase.Generating || pending);
             
             PreviewRender render = preview.Main;
-            // Stale still shows the last render, so an outdated map stays up until a new one is
-            // ready.
-            if (render != null && phase is WorldPreview.Phase.Ready or WorldPreview.Phase.Stale)
+            // A render shows while it is still being sampled as well as once it is done.
+            if (render != null && phase is WorldPreview.Phase.Sampling or WorldPreview.Phase.Done)
             {
                 texture.Show(render);
                 image.texture = texture.texture;

@@ -12,7 +12,7 @@ using Worldhalla.Plugin.UI.Preview;
 using Worldhalla.Plugin.UI.SettingsForm;
 using Worldhalla.Plugin.UI.Util;
 using static Worldhalla.Plugin.Localization.Translations;
-using Logger = Worldhalla.Plugin.Utils.Logger;
+using Logger = Worldhalla.Plugin.Logger;
 
 namespace Worldhalla.Plugin.UI.CreateWorld
 {

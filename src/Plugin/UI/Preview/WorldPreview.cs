@@ -83,7 +83,7 @@ public sealed class WorldPreview(int previewSize)
                 if (awaitedTask.Status == TaskStatus.RanToCompletion)
                     generator = awaitedTask.Result;
                 else
-                    failure = awaitedTask.Exception?.InnerException ?? awaitedTask.Exception ?? new OperationCanceledException();
+                    failure = awaitedTask.Exception?.InnerException ?? (Exception)awaitedTask.Exception ?? new OperationCanceledException();
             }
 
             running = null;

@@ -93,7 +93,7 @@ namespace Worldhalla.Plugin.UI.Util
         }
 
         /// <summary> Copy of the panel's own label, showing <paramref name="text"/>. </summary>
-        public TMPro.TMP_Text Label(Transform parent, string name, string text)
+        public TMPro.TMP_Text Label(Transform parent, string name, string text = "")
         {
             // The copy still has no Localize component; SetText adds one only for "$" keys.
             TMPro.TMP_Text label = Instantiate(this.label, parent, name);

@@ -11,7 +11,7 @@ public static class Rects
 
     // A stack of controls grows down from the screen centre: x and top are offsets from it in the
     // parent's pixels. The pivot stays top-centre, so "top" names the top edge of the rect.
-    public static RectTransform Place(Transform transform, float x, float top, float width, float height)
+    public static RectTransform Place(this Transform transform, float x, float top, float width, float height)
     {
         return Place(transform, Centre, x, top, width, height);
     }
@@ -22,7 +22,7 @@ public static class Rects
         return Place(transform, TopCentre, x, top, width, height);
     }
 
-    public static void Stretch(RectTransform rect)
+    public static void Stretch(this RectTransform rect)
     {
         rect.anchorMin = Vector2.zero;
         rect.anchorMax = Vector2.one;
@@ -33,7 +33,7 @@ public static class Rects
     // Shrinks a frame — its own, and its children's through the local scale — just enough that it
     // fits within 95% of the overlay's width and height. Only ever shrinks: a frame that already
     // fits is left exactly as laid out, so the pixel coordinates above keep their meaning.
-    public static void ScaleToFit(RectTransform frame, RectTransform screen)
+    public static void ScaleToFit(this RectTransform frame, RectTransform screen)
     {
         var available = screen.rect.size * 0.95f;
         var size = frame.sizeDelta;

@@ -1,0 +1,15 @@
+namespace Worldhalla.API.World {
+    /// The game's biomes, with the values of the game's own biome flags.
+    public enum Biome {
+        None = 0,
+        Meadows = 1,
+        Swamp = 2,
+        Mountain = 4,
+        BlackForest = 8,
+        Plains = 16,
+        AshLands = 32,
+        DeepNorth = 64,
+        Ocean = 256,
+        Mistlands = 512,
+    }
+}
