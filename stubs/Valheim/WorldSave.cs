@@ -46,8 +46,9 @@ public class World
 
     public static World GetCreateWorld(string name, FileHelpers.FileSource source)
     {
-        if (SaveSystem.TryGetSaveByName(name, SaveDataType.World, out SaveWithBackups save) && !save.IsDeleted)
-            return LoadWorld(save);
+        if (SaveSystem.TryGetSaveByName(name, SaveDataType.World, out SaveWithBackups save) && !save.IsDeleted
+            && LoadWorld(save) is { m_dataError: SaveDataError.NoError } loaded)
+            return loaded;
         World world = new World(name, GenerateSeed());
         world.SaveWorldMetaData(DateTime.Now);
         return world;

@@ -39,7 +39,8 @@ public static class VanillaRiverPlacement
     // Anything else on UnityEngine.Random throws.
     internal static IEnumerable<CodeInstruction> Rewrite(IEnumerable<CodeInstruction> instructions, ILGenerator generator, MethodBase copy)
     {
-        (OpCode opcode, object operand)? random = RandomArgument(copy) is { } index ? (OpCodes.Ldarg_S, (byte)index) : null;
+        // Harmony hands a reverse patch's transpiler the original method: its stub is the copy.
+        (OpCode opcode, object operand)? random = RandomArgument(copy is MethodInfo original && Copies.TryGetValue(original, out var stub) ? stub : copy) is { } index ? (OpCodes.Ldarg_S, (byte)index) : null;
         var savingState = false;
 
         foreach (var instruction in instructions)
