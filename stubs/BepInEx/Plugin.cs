@@ -92,13 +92,12 @@ namespace BepInEx.Bootstrap
                     accepted.Add(plugin);
             }
 
-            foreach (var (_, info) in accepted)
-                PluginInfos[info.Metadata.GUID] = info;
-
             var manager = new GameObject("BepInEx_Manager");
             foreach (var (type, info) in accepted)
             {
                 Log.LogInfo($"Loading [{info.Metadata.Name} {info.Metadata.Version}]");
+                // Listed as it loads: a plugin's Awake sees only the plugins loaded before it.
+                PluginInfos[info.Metadata.GUID] = info;
                 info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
             }
             Log.LogInfo($"Chainloader startup complete, {accepted.Count} plugins loaded");

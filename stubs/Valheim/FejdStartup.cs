@@ -237,9 +237,11 @@ internal static class MenuBuilder
         Add<Button>(element).targetGraphic = Add<Image>(element);
         Add<UITooltip>(element).m_tooltipPrefab = tooltip.gameObject;
         var name = Text("name", element, "", 20f).rectTransform;
-        Stretch(name);
+        // The name column hangs from the row's left edge.
+        name.anchorMin = Vector2.zero;
+        name.anchorMax = new Vector2(0f, 1f);
         name.offsetMin = new Vector2(10f, 0f);
-        name.offsetMax = new Vector2(-10f, 0f);
+        name.offsetMax = new Vector2(550f, 0f);
         s.m_worldListElement = element.gameObject;
         s.m_worldStart = ButtonNode("Start", worldList, 200f, 45f);
         Text("Text", s.m_worldStart.transform, "$menu_start", 24f);

@@ -32,7 +32,7 @@ public static class GameFolder
         foreach (var file in Directory.GetFiles(Built, "*", SearchOption.AllDirectories))
         {
             var relative = Path.GetRelativePath(Built, file);
-            if (relative.StartsWith("saves") || relative.Contains("config") || without.Contains(Path.GetFileName(file)))
+            if (relative.StartsWith("saves") || relative.StartsWith(Path.Combine("BepInEx", "config")) || without.Contains(Path.GetFileName(file)))
                 continue;
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(target, relative))!);
             File.Copy(file, Path.Combine(target, relative));
