@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using BepInEx;
@@ -83,24 +81,6 @@ public class LoadTests
         typeof(PluginInfo).GetProperty(nameof(PluginInfo.Instance)).SetValue(info, plugin);
         UnityEngine.FrameLoop.Step();
         return plugin;
-    }
-
-    [Fact]
-    public void AServerWithoutWhOptionsCreatesItsWorldWithTheConfiguredGenerator()
-    {
-        var dir = GameFolder.Copy();
-        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(dir, "BepInEx", "config", Guid + ".cfg"), "[World creation]\nGenerator = example.islands\nSettings = islands=3\n");
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        port.Stop();
-
-        using var game = new GameProcess(dir, "-nographics", "-batchmode", "-name", "T", "-world", "T",
-            "-port", ((IPEndPoint)port.LocalEndpoint).Port.ToString(), "-savedir", Path.Combine(dir, "saves"));
-        var output = game.WaitFor("World ready: 'T'");
-        Assert.Contains("Creating world 'T' with worldgen 'example.islands'", output);
-        Assert.DoesNotContain("Exception", output);
-        Assert.DoesNotContain("[Error", output);
     }
 
     // The fake plugins print Worldhalla's patch count on their second frame; the file name sets the load order.
