@@ -177,6 +177,7 @@ internal static class MenuBuilder
 
         s.m_createWorldPanel = Node("CreateWorld", root).gameObject;
         s.m_createWorldPanel.SetActive(false);
+        Stretch((RectTransform)s.m_createWorldPanel.transform);
         var panel = Node("Panel", s.m_createWorldPanel.transform);
         Stretch(panel);
         panel.gameObject.AddComponent<CanvasGroup>();

@@ -10,7 +10,7 @@ public static class LocationPlacementAccelerator
     private const string DEFAULT_MODE = "Survey";
 
     public static bool PlacesLikeVanilla =>
-        !Chainloader.PluginInfos.TryGetValue("examplemodder.locationplacementaccelerator", out var info) ||
+        !Chainloader.PluginInfos.TryGetValue(ModCompat.GUID_LPA, out var info) ||
         info.Instance == null ||
         (info.Instance.Config.ContainsKey(Mode) ? info.Instance.Config[Mode].BoxedValue.ToString() : DEFAULT_MODE) == VANILLA_MODE;
 }
