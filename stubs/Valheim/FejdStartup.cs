@@ -21,6 +21,7 @@ public class FejdStartup : MonoBehaviour
     public GameObject m_worldListElement;
     public RectTransform m_worldListRoot;
     public Button m_worldStart;
+    public Button m_worldNew;
     public GameObject m_connectionFailedPanel;
     public TMP_Text m_connectionFailedError;
     public GameObject m_worldSourceInfoPanel;
@@ -57,6 +58,7 @@ public class FejdStartup : MonoBehaviour
         }
         var panel = m_newWorldName.transform.parent;
         m_worldStart.onClick.AddListener(OnWorldStart);
+        m_worldNew.onClick.AddListener(OnWorldNew);
         m_newWorldDone.onClick.AddListener(OnNewWorldDone);
         panel.Find("Cancel").GetComponent<Button>().onClick.AddListener(() => m_createWorldPanel.SetActive(false));
         panel.Find("GenerateSeed").GetComponent<Button>().onClick.AddListener(() => m_newWorldSeed.text = World.GenerateSeed());
@@ -107,7 +109,7 @@ public class FejdStartup : MonoBehaviour
 
     public void OnWorldStart()
     {
-        if (m_world == null || m_startingWorld)
+        if (m_world == null || m_startingWorld || m_world.m_dataError != World.SaveDataError.NoError)
             return;
         m_startingWorld = true;
         ZNet.StartServer(m_world, 2456, false);
@@ -246,6 +248,8 @@ internal static class MenuBuilder
         s.m_worldListElement = element.gameObject;
         s.m_worldStart = ButtonNode("Start", worldList, 200f, 45f);
         Text("Text", s.m_worldStart.transform, "$menu_start", 24f);
+        s.m_worldNew = ButtonNode("New", worldList, 200f, 45f);
+        Text("Text", s.m_worldNew.transform, "$menu_newworld", 24f);
         s.m_worldSourceInfoPanel = Node("SourceInfo", worldList).gameObject;
         s.m_worldSourceInfoPanel.SetActive(false);
         s.m_tooltipAnchor = Node("TooltipAnchor", worldList, 0f, 0f);
@@ -282,6 +286,8 @@ internal static class MenuBuilder
         var label = Add<TextMeshProUGUI>(Node(name, parent, 200f, size + 6f));
         label.text = text;
         label.fontSize = size;
+        if (text.StartsWith('$'))
+            label.gameObject.AddComponent<Localize>();
         return label;
     }
 

@@ -51,9 +51,31 @@ public class UIGamePad : MonoBehaviour
     public GameObject m_hint;
     public KeyCode m_keyCode;
     public string m_zinputKey;
+
+    // A press clicks the button while it is interactable and the UI group above it, if any, takes input.
+    void Update()
+    {
+        if (!ZInput.GetButtonDown(m_zinputKey) || GetComponent<UnityEngine.UI.Button>() is not { } button)
+            return;
+        var group = transform;
+        while (group != null && group.GetComponent<UIGroupHandler>() == null)
+            group = group.parent;
+        if (group == null || group.GetComponent<UIGroupHandler>().IsActive)
+            button.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
+    }
 }
 
-public class Localize : MonoBehaviour { }
+// Translates the texts on its object and below it when it wakes.
+public class Localize : MonoBehaviour
+{
+    void Awake()
+    {
+        foreach (var label in GetComponentsInChildren<TMP_Text>(true))
+            label.text = Localization.instance.Localize(label.text);
+        foreach (var label in GetComponentsInChildren<UnityEngine.UI.Text>(true))
+            label.text = Localization.instance.Localize(label.text);
+    }
+}
 
 public class ServerListGui : MonoBehaviour
 {

@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class Localization
 {
-    // The game's own English texts: boss names and the start menu's labels.
+    // The game's own English texts: boss names, the start menu's labels and the gamepad keys.
     private const string GameTexts = """
         Key,English
         enemy_eikthyr,Eikthyr
@@ -26,6 +26,10 @@ public class Localization
         menu_cancel,Cancel
         menu_start,Start
         settings_language,Language
+        KEY_ButtonA,A
+        KEY_ButtonB,B
+        KEY_ButtonX,X
+        KEY_ButtonY,Y
         """;
 
     private static readonly Regex s_key = new(@"\$([A-Za-z0-9_]+)");

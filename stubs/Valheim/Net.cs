@@ -224,6 +224,8 @@ public class ZNet : MonoBehaviour
             net.m_listener = new TcpListener(IPAddress.Loopback, port);
             net.m_listener.Start();
             net.IsReady = true;
+            // A running world is saved, as the game saves it.
+            world.SaveWorldMetaData(DateTime.Now);
         }
         return net;
     }

@@ -30,7 +30,7 @@ static class Ui
     public static WorldCreationDialog Open(string guid, string seed)
     {
         InProcessGame.Boot();
-        FejdStartup.instance.OnWorldNew();
+        Click(FejdStartup.instance.m_worldNew);
         var dialog = FejdStartup.instance.m_createWorldPanel.GetComponentInChildren<WorldCreationDialog>(true);
         dialog.generatorDropdown.value = dialog.generatorDropdown.options.FindIndex(o => o.text.Contains(guid));
         dialog.seedField.text = seed;

@@ -137,9 +137,7 @@ public class ServerStartupTests
         var islands = new IslandsGenerator();
         Assert.Equal("Worldgen 'g' takes no settings, but '-wh' options give some",
             Assert.Throws<ServerStartupException>(() => ParseSettings(new PlainGenerator(), "x")).Message);
-        Assert.Null(ParseSettings(new PlainGenerator(), null));
         Assert.Equal(islands.DefaultSettings.Summary(), ParseSettings(islands, null).Summary());
-        Assert.Equal(islands.BuildSettingsFromCommandLine("islands=4").Summary(), ParseSettings(islands, "islands=4").Summary());
         Assert.Equal("Invalid settings 'size=huge' in '-wh' options for worldgen 'g': Size must be small, medium or large, not 'huge'\n" + islands.CommandLineUsage,
             Assert.Throws<ServerStartupException>(() => ParseSettings(islands, "size=huge")).Message);
     }

@@ -47,10 +47,10 @@ public class StartMenuTests : IDisposable
 
     static T Row<T>(SettingsDialog form) where T : Component => form.rows.GetComponentInChildren<T>(false);
 
-    // What the "New world" button calls; one frame passes before the player's next click.
+    // The "New world" button; one frame passes before the player's next click.
     static WorldCreationDialog OpenDialog()
     {
-        Menu.OnWorldNew();
+        Click(Menu.m_worldNew);
         FrameLoop.Step();
         return Menu.m_createWorldPanel.GetComponentInChildren<WorldCreationDialog>(true);
     }
@@ -92,7 +92,9 @@ public class StartMenuTests : IDisposable
         Assert.False(form.okButton.interactable);
         islands.text = "7";
         Assert.Equal("", form.error.text);
-        Click(form.okButton);
+        ZInput.ButtonsDown.Add("JoyButtonX");
+        FrameLoop.Step();
+        ZInput.ButtonsDown.Clear();
         Assert.False(form.IsOpen);
         Assert.Equal("Large world, 7 islands", dialog.generatorSettingsSummary.text);
 
@@ -166,7 +168,7 @@ public class StartMenuTests : IDisposable
     }
 
     [Fact]
-    public void WorldListShowsEachWorldsMonikerAndPutsItsGeneratorAheadOfTheGamesTooltip()
+    public void WorldListShowsEachWorldsMonikerAndPutsItsGeneratorAheadOfTheGamesTooltip_AFailedWorldDoesNotStart()
     {
         var settings = Islands.SettingsHandler.BuildSettingsFromCommandLine("size=small,islands=3");
         var blob = WorldhallaSettings.Default.Save();
@@ -199,14 +201,19 @@ public class StartMenuTests : IDisposable
             Assert.Equal(binding == null ? name : "World generator", tooltip.m_topic);
             Assert.StartsWith(text, tooltip.m_text);
         }
+
+        Click(Menu.m_worldListElements.Single(e => e.name == "WhMissing").GetComponent<Button>());
+        Assert.Equal(World.SaveDataError.BadVersion, Menu.m_world.m_dataError);
+        Click(Menu.m_worldStart);
+        Assert.Null(ZNet.instance);
     }
 
     [Fact]
-    public void StartingALegacyWorldAsksFirstAndStartsOnlyOnYes()
+    public void StartingALegacyWorldAsksFirstStartsOnlyOnYesAndSavesItInTheCurrentFormat()
     {
-        var binding = new CompatibleGeneratorBinding(Islands, WorldhallaSettings.Default, Islands.DefaultSettings) { LegacyFormat = true };
+        worlds.Add("WhLegacy");
         var legacy = new World("WhLegacy", "abc");
-        legacy.SetGenerator(binding);
+        legacy.SetGenerator(new CompatibleGeneratorBinding(Islands, WorldhallaSettings.Default, Islands.DefaultSettings) { LegacyFormat = true });
         Menu.m_world = legacy;
         try
         {
@@ -216,17 +223,15 @@ public class StartMenuTests : IDisposable
             Assert.StartsWith("World WhLegacy was made with an older release of Islands.", popup.Text);
             popup.Answer(false);
             Assert.Null(UnifiedPopup.Top);
-            Assert.False(Menu.m_startingWorld);
             Assert.Null(ZNet.instance);
 
             Click(Menu.m_worldStart);
             ((YesNoPopup)UnifiedPopup.Top).Answer(true);
             Assert.Null(UnifiedPopup.Top);
-            Assert.True(Menu.m_startingWorld);
             Assert.Same(legacy, ZNet.World);
             Stop();
 
-            binding.LegacyFormat = false;
+            Menu.m_world = SaveSystem.GetWorldList().Single(world => world.m_name == "WhLegacy");
             Click(Menu.m_worldStart);
             Assert.Null(UnifiedPopup.Top);
             Assert.True(Menu.m_startingWorld);

@@ -40,7 +40,8 @@ public static class VanillaRiverPlacement
     internal static IEnumerable<CodeInstruction> Rewrite(IEnumerable<CodeInstruction> instructions, ILGenerator generator, MethodBase copy)
     {
         // Harmony hands a reverse patch's transpiler the original method: its stub is the copy.
-        (OpCode opcode, object operand)? random = RandomArgument(copy is MethodInfo original && Copies.TryGetValue(original, out var stub) ? stub : copy) is { } index ? (OpCodes.Ldarg_S, (byte)index) : null;
+        var stub = copy is MethodInfo original && Copies.TryGetValue(original, out var found) ? found : copy;
+        (OpCode opcode, object operand)? random = RandomArgument(stub) is { } index ? (OpCodes.Ldarg_S, (byte)index) : null;
         var savingState = false;
 
         foreach (var instruction in instructions)
