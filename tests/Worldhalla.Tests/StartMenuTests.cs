@@ -107,6 +107,16 @@ public class StartMenuTests : IDisposable
         Assert.Null(CreateWithDone("WhVanilla").GetGenerator());
     }
 
+    // The dialog's arrow-key wiring: up and down walk past a row with no cells.
+    [Fact]
+    public void NavigationGridSkipsAnEmptyRow()
+    {
+        Button top = new GameObject("Top").AddComponent<Button>(), bottom = new GameObject("Bottom").AddComponent<Button>();
+        new Worldhalla.Plugin.UI.Util.NavigationGrid([[[top], [], [bottom]]]).Apply();
+        Assert.Same(bottom, top.navigation.selectOnDown);
+        Assert.Same(top, bottom.navigation.selectOnUp);
+    }
+
     [Fact]
     public void DropdownListsValheimThenGeneratorsByNameThenGuidAndFallsBackToDefaultsForUnparsableConfigSettings()
     {

@@ -12,7 +12,7 @@ namespace Worldhalla.Plugin.Core {
       // Blank values mean unset; the GUID is trimmed so surrounding whitespace in the config does
       // not stop it matching.
       WorldgenGuid = string.IsNullOrWhiteSpace(worldgenGuid) ? null : worldgenGuid.Trim();
-      Settings = string.IsNullOrEmpty(settings) ? null : settings;
+      Settings = string.IsNullOrWhiteSpace(settings) ? null : settings;
     }
 
     public static CommandLineOptions ToOptions() {

@@ -389,6 +389,7 @@ namespace Worldhalla.Plugin.UI
             error.verticalAlignment = VerticalAlignmentOptions.Middle;
             error.textWrappingMode = TextWrappingModes.Normal;
             error.color = ErrorColor;
+            error.enableAutoSizing = false;
             error.fontSize *= ERROR_FONT_SCALE;
 
             // Each a clone source only, never seen itself.

@@ -23,7 +23,7 @@ namespace Worldhalla.Plugin.UI.CreateWorld
         private const float PROGRESS_DISPLAY_SIZE = 48.0f;
         private const float PROGRESS_FONT_SCALE = 0.6f;
 
-        // x, y: top-left of the map (y counted down).
+        // x: the map's centre, as Rects.Place takes it; y: the map's top (counted down).
         public static PreviewTile Build
         (
             GuiElementPalette palette,

@@ -31,6 +31,7 @@ public static class SettingsDialogBuilder
         error.verticalAlignment = VerticalAlignmentOptions.Middle;
         error.textWrappingMode = TextWrappingModes.Normal;
         error.color = Theme.Error;
+        error.enableAutoSizing = false;
         error.fontSize *= Theme.ERROR_FONT_SCALE;
 
         var labelTemplate = palette.Label(titleBar, "LabelTemplate");

@@ -70,8 +70,8 @@ public sealed class NavigationGrid
         for (int at = row + step; at >= 0 && at < rows.Length; at += step)
         {
             var neighbours = rows[at];
-            // A shorter neighbouring row takes its last cell; an empty row would index out of
-            // range.
+            // An empty row has no cell to take; a shorter neighbouring row takes its last cell.
+            if (neighbours.Length == 0) continue;
             int alignedWith = Mathf.Min(index, neighbours.Length - 1);
             if (IsUsable(neighbours[alignedWith])) return neighbours[alignedWith];
 

@@ -80,10 +80,9 @@ public static class BiomePointLists {
 					continue;
 				}
 
-				// Marked before the push so no point is pushed twice; the seed point itself is
-				// recorded by its first neighbour's fill, or not at all when it has no same-biome
-				// neighbour.
+				// Marked and recorded before the push, as Fill does, so no point is pushed twice.
 				visited[y * SIZE + x] = true;
+				Add(data, biomes[y * SIZE + x], x, y, aboveSeaLevel[y * SIZE + x]);
 				open.Push((x, y));
 				while (open.Count > 0) {
 					(int cx, int cy) = open.Pop();
