@@ -16,6 +16,7 @@ using Worldhalla.Plugin.Core;
 using Worldhalla.Plugin.Core.Extensions;
 using Worldhalla.Plugin.UI.CreateWorld;
 using Worldhalla.Plugin.UI.SettingsForm;
+using Worldhalla.Plugin.UI.Util;
 using Worldhalla.Tests.Support;
 using Xunit;
 
@@ -112,7 +113,7 @@ public class StartMenuTests : IDisposable
     public void NavigationGridSkipsAnEmptyRow()
     {
         Button top = new GameObject("Top").AddComponent<Button>(), bottom = new GameObject("Bottom").AddComponent<Button>();
-        new Worldhalla.Plugin.UI.Util.NavigationGrid([[[top], [], [bottom]]]).Apply();
+        new NavigationGrid([[[top], [], [bottom]]]).Apply();
         Assert.Same(bottom, top.navigation.selectOnDown);
         Assert.Same(top, bottom.navigation.selectOnUp);
     }
