@@ -11,8 +11,8 @@ using Worldhalla.Plugin.UI.Preview.Vanilla;
 
 namespace Worldhalla.Plugin
 {
-    [BepInPlugin("dev.weldetia.worldhalla", "Worldhalla.Plugin", "1.0.1")]
-    [BepInIncompatibility("BetterContinents")]
+    [BepInPlugin(GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
+    [BepInIncompatibility(ModCompat.GUID_BETTER_CONTINENTS)]
     public class WorldhallaPlugin : BaseUnityPlugin
     {
         private const string GUID = "dev.weldetia.worldhalla";

@@ -31,7 +31,7 @@ namespace Worldhalla.Plugin.Compat
         private const string SETTING_PRESET_VERSION = "preset.version";
 
         /// Reads a world written by the stable release.
-        public static WorldPayload ReleaseMigratoryRead(ZPackage package)
+        public static WorldPayload ReadStableRelease(ZPackage package)
         {
             // Any other count means the layout differs, so reading stops here rather than
             // misreading what follows.

@@ -105,9 +105,7 @@ namespace Worldhalla.Plugin.Core.Patches
             if (ResolveRequest(ReadRequest()) is not (var generator, var settings))
                 return;
 
-            var binding = new CompatibleGeneratorBinding(generator, WorldhallaSettings.Default, settings);
-
-            world.SetGenerator(binding);
+            world.SetGenerator(new CompatibleGeneratorBinding(generator, WorldhallaSettings.Default, settings));
             Logger.LogInfo($"Creating world '{world.m_name}' with worldgen '{generator.Guid}'");
         }
 

@@ -25,7 +25,7 @@ namespace Worldhalla.Plugin.Core.Patches
             /// <summary>
             /// A version byte of 0xFF marks worlds written by the older riverheim format.
             /// </summary>
-            readonly public bool IsLegacyRiverheim() => version == FORMAT_VERSION_MASK;
+            readonly public bool IsLegacyRiverheim() => version == Plugin.Compat.RiverheimMigration.FORMAT_VERSION;
         }
 
         public const byte FORMAT_VERSION = 0;
@@ -119,7 +119,7 @@ namespace Worldhalla.Plugin.Core.Patches
                 // Legacy saves use a separate migratory read; newer ones hold the payload as a
                 // length-prefixed byte array.
                 payload = formatInfo.IsLegacyRiverheim()
-                    ? Plugin.Compat.RiverheimMigration.ReleaseMigratoryRead(package)
+                    ? Plugin.Compat.RiverheimMigration.ReadStableRelease(package)
                     : WorldPayload.Read(new (package.ReadByteArray()));
             }
             catch (Exception exception)
@@ -226,13 +226,13 @@ namespace Worldhalla.Plugin.Core.Patches
 
             // The bad-version return is found first so later branches can jump to it, then the
             // matcher goes back to the start.
-            var matcher2 = matcher
-                .MatchBadVersionWorldConstructor(out var returnFalse)
+            matcher = matcher
+                .MatchBadVersionWorldConstructor(out var returnBadVersion)
                 .Start()
                 .AdvanceToAfterZPackageConstructor(out var loadPackage);
 
             // The save name is stored in a local because both inserted calls need it.
-            matcher = matcher2
+            matcher = matcher
                 .InsertAndAdvance(new CodeInstruction(OpCodes.Ldarg_0))
                 .InsertAndAdvance(new CodeInstruction(OpCodes.Callvirt, AccessTools.PropertyGetter(typeof(SaveWithBackups), nameof(SaveWithBackups.Name))))
                 .InsertAndAdvance(new CodeInstruction(OpCodes.Stloc, worldNameLocal))
@@ -240,19 +240,19 @@ namespace Worldhalla.Plugin.Core.Patches
                 .InsertAndAdvance(loadPackage)
                 .InsertAndAdvance(formatLoad)
                 .InsertAndAdvance(CodeInstruction.Call(typeof(WorldPatch), nameof(ReadHeader)))
-                .InsertAndAdvance(new CodeInstruction(OpCodes.Brfalse_S, returnFalse));
+                .InsertAndAdvance(new CodeInstruction(OpCodes.Brfalse_S, returnBadVersion));
 
-            CodeInstruction skipWorldBuild;
+            CodeInstruction loadWorld;
 
             // Payload data is read after the default world is built, before the method continues.
             return matcher
-                .AdvanceToAfterDefaultWorldConstructor(out skipWorldBuild)
+                .AdvanceToAfterDefaultWorldConstructor(out loadWorld)
                 .InsertAndAdvance(worldNameLoad)
                 .InsertAndAdvance(loadPackage)
-                .InsertAndAdvance(skipWorldBuild)
+                .InsertAndAdvance(loadWorld)
                 .InsertAndAdvance(formatLoad)
                 .InsertAndAdvance(CodeInstruction.Call(typeof(WorldPatch), nameof(ReadWorldData)))
-                .InsertAndAdvance(new CodeInstruction(OpCodes.Brfalse_S, returnFalse))
+                .InsertAndAdvance(new CodeInstruction(OpCodes.Brfalse_S, returnBadVersion))
                 .InstructionEnumeration();
         }
     }

@@ -51,7 +51,7 @@ public static class ZNetPatch
     static void RPC_ClientHandshake(ZRpc rpc)
     {
         var package = new ZPackage();
-        package.Write("1.0.1");
+        package.Write(PluginInfo.PLUGIN_VERSION);
         package.Write(Registry.Generators.Count);
         foreach (var (guid, generator) in Registry.Generators)
         {
@@ -70,7 +70,7 @@ public static class ZNetPatch
     static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ZRpc, WorldhallaClientInfo>
         ClientInfos = new System.Runtime.CompilerServices.ConditionalWeakTable<ZRpc, WorldhallaClientInfo>();
 
-    static readonly System.Version LocalVersion = new System.Version("1.0.1");
+    static readonly System.Version LocalVersion = new System.Version(PluginInfo.PLUGIN_VERSION);
 
     static void RPC_ReceiveClientInfo(ZRpc rpc, ZPackage package)
     {
@@ -153,7 +153,7 @@ public static class ZNetPatch
     static void SendRefusal(ZRpc rpc, Refusal refusal, string guid, RegisteredGenerator generator)
     {
         var package = new ZPackage();
-        package.Write("1.0.1");
+        package.Write(PluginInfo.PLUGIN_VERSION);
         package.Write((int)refusal);
         package.Write(guid);
         package.Write(generator.Name);
@@ -207,7 +207,7 @@ public static class ZNetPatch
             return;
 
         var package = new ZPackage();
-        package.Write("1.0.1");
+        package.Write(PluginInfo.PLUGIN_VERSION);
         WorldPayload.Of(generatorBinding).Write(package);
         rpc.Invoke(WORLD_RPC, package);
     }
@@ -297,10 +297,10 @@ public static class ZNetPatch
     {
         return new CodeMatcher(instructions, generator)
             .AdvanceToAfterWorldGenVersionRead()
-            .CreateLabel(out var skipGeneration)
+            .CreateLabel(out var continuePeerInfo)
             .InsertAndAdvance(new CodeInstruction(OpCodes.Ldarg_1))
             .InsertAndAdvance(CodeInstruction.Call(typeof(ZNetPatch), nameof(ApplyServerWorld)))
-            .InsertAndAdvance(new CodeInstruction(OpCodes.Brtrue_S, skipGeneration))
+            .InsertAndAdvance(new CodeInstruction(OpCodes.Brtrue_S, continuePeerInfo))
             .InsertAndAdvance(new CodeInstruction(OpCodes.Ret))
             .AdvanceToAfterWorldGeneratorInitialize()
             .CreateLabel(out var continueConnection)
