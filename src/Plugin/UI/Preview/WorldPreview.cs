@@ -110,7 +110,7 @@ public sealed class WorldPreview(int previewSize)
         // The cache and whole-map render are shared by every view of one generator and dropped
         // with it in DropOutputs.
         cache ??= new PreviewCache(PreviewSampling.WorldRadius(generator), PreviewView.CELLS);
-        wholeDetails ??= DetailsRender.Start(generator, cache, PreviewView.Whole, 16, new HdrPreviewStyle());
+        wholeDetails ??= DetailsRender.Start(generator, cache, PreviewView.Whole, DetailsRender.COARSEST_BLOCK, new HdrPreviewStyle());
 
         // Only one zoomed render is pending at a time; a newer view waits until it is ready, and
         // the old one stays shown meanwhile.
@@ -138,7 +138,7 @@ public sealed class WorldPreview(int previewSize)
 
     /// Starts from coarse blocks while the whole map is still sampling, and only from the blocks
     /// the whole map doesn't already cover once it is complete.
-    private int CoarsestBlock(PreviewView view) => wholeDetails.IsComplete ? Math.Max(1, PreviewView.MAX_ZOOM / (2 * view.cellsPerPixel)) : 16;
+    private int CoarsestBlock(PreviewView view) => wholeDetails.IsComplete ? Math.Max(1, PreviewView.MAX_ZOOM / (2 * view.cellsPerPixel)) : DetailsRender.COARSEST_BLOCK;
 
     public Exception GetFailure() => failure ?? Main?.Error ?? wholeDetails?.Error ?? details?.Error;
 

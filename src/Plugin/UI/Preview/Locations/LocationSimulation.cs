@@ -135,15 +135,15 @@ public sealed class LocationSimulation
         int last = ordered.FindLastIndex(location => MarkerOf(location.m_prefab.Name, location, icons) != null);
         // Only the types up to and including the last marked one are placed; when none is marked,
         // last is -1 and nothing is placed.
-        var quantities = ordered.Take(last + 1).ToList();
+        var toPlace = ordered.Take(last + 1).ToList();
 
-        Logger.LogInfo($"Location simulation: placing {quantities.Count} of {ordered.Count} location types, "
-            + $"{quantities.Count(location => location.m_prioritized)} of them prioritized");
+        Logger.LogInfo($"Location simulation: placing {toPlace.Count} of {ordered.Count} location types, "
+            + $"{toPlace.Count(location => location.m_prioritized)} of them prioritized");
 
         var simulation = new LocationSimulation(generator, build.Result);
         // Sliced swaps the random state around each step, so the coroutine must be driven only
         // through it.
-        yield return simulation.Sliced(simulation.PlaceAll(quantities, definitions.altBiomes, progress), token);
+        yield return simulation.Sliced(simulation.PlaceAll(toPlace, definitions.altBiomes, progress), token);
 
         Logger.LogInfo($"Location simulation: done in {total.ElapsedMilliseconds} ms");
 
@@ -383,7 +383,7 @@ public sealed class LocationSimulation
         point.y = generator.GetHeight(point.x, point.z, out var color);
 
         // Measured from sea level.
-        float altitude = (float)(point.y - SEA_LEVEL);
+        float altitude = point.y - SEA_LEVEL;
 
         if (altitude < location.m_minAltitude || altitude > location.m_maxAltitude)
         {

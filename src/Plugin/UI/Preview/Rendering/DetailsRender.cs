@@ -32,7 +32,7 @@ public sealed class DetailsRender
     public Exception Error { get; private set; }
 
     public readonly PreviewView view;
-    public readonly Color32[] pixels = new Color32[1024 * 1024];
+    public readonly Color32[] pixels = new Color32[PreviewView.SIZE * PreviewView.SIZE];
 
     private readonly System.Threading.CancellationTokenSource cancellation = new();
     private readonly WorldGenerator generator;
@@ -55,7 +55,7 @@ public sealed class DetailsRender
         this.view = view;
         this.coarsestBlock = coarsestBlock;
         this.style = style;
-        blocks = new byte[1024 * 1024];
+        blocks = new byte[PreviewView.SIZE * PreviewView.SIZE];
         for (int i = 0; i < blocks.Length; i++)
         {
             blocks[i] = UNPAINTED;
@@ -120,13 +120,13 @@ public sealed class DetailsRender
         // The pixel cache is indexed in pixels of this zoom, so the cell origin is divided by
         // cellsPerPixel.
         Vector2Int cachedOrigin = view.origin / view.cellsPerPixel;
-        Parallel.For(0, 1024, row =>
+        Parallel.For(0, PreviewView.SIZE, row =>
         {
-            for (int i = 0; i < 1024; i++)
+            for (int i = 0; i < PreviewView.SIZE; i++)
             {
                 if (cached.TryGet(cachedOrigin.x + i, cachedOrigin.y + row, out Color32 color))
                 {
-                    int pixel = row * 1024 + i;
+                    int pixel = row * PreviewView.SIZE + i;
                     pixels[pixel] = color;
                     blocks[pixel] = 1;
                 }
@@ -141,7 +141,7 @@ public sealed class DetailsRender
     {
         // Each pass works on a count×count grid of blocks; the sample grid adds one point on every
         // side for the 3×3 footprint.
-        int count = 1024 / block;
+        int count = PreviewView.SIZE / block;
         bool[] stale = FindStaleBlocks(block, count);
         // Null means every pixel is already at this block size or finer, so the pass is skipped.
         if (stale == null)
@@ -182,12 +182,12 @@ public sealed class DetailsRender
     {
         bool[] stale = new bool[count * count];
         bool any = false;
-        for (int pixel = 0; pixel < 1024 * 1024; pixel++)
+        for (int pixel = 0; pixel < PreviewView.SIZE * PreviewView.SIZE; pixel++)
         {
             // Any pixel coarser than this block size marks its whole block for repainting.
             if (blocks[pixel] > block)
             {
-                int row = pixel / 1024, i = pixel % 1024;
+                int row = pixel / PreviewView.SIZE, i = pixel % PreviewView.SIZE;
                 stale[row / block * count + i / block] = true;
                 any = true;
             }
@@ -269,7 +269,7 @@ public sealed class DetailsRender
     private void PaintRow(PreviewGrid grid, int blockRow, int block, int count, bool[] stale, bool[] known)
     {
         // World size of one output pixel.
-        float pixel = view.cellsPerPixel * cache.step;
+        float pixelSize = view.cellsPerPixel * cache.step;
         // Shifted half a cell so pixel centers line up with the cell centers of Position.
         Vector2 origin = cache.Position(view.origin) - 0.5f * cache.step * Vector2.one;
         TileCache<Color32> cached = cache.Pixels(view.cellsPerPixel);
@@ -288,17 +288,17 @@ public sealed class DetailsRender
             {
                 for (int i = blockI * block; i < (blockI + 1) * block; i++)
                 {
-                    int index = row * 1024 + i;
+                    int index = row * PreviewView.SIZE + i;
                     // Pixels already at this size or finer, such as copied cache pixels, are kept.
                     if (blocks[index] <= block)
                     {
                         continue;
                     }
 
-                    Vector2 position = origin + new Vector2(i + 0.5f, row + 0.5f) * pixel;
+                    Vector2 position = origin + new Vector2(i + 0.5f, row + 0.5f) * pixelSize;
                     // Antialiased edge of the world disk, one pixel wide.
-                    float fill = Mathf.Clamp01((cache.radius - position.magnitude) / pixel + 0.5f);
-                    Color32 result = (Color32)(fill > 0f ? new Color(blockColor.r, blockColor.g, blockColor.b, fill) : Color.clear);
+                    float fill = Mathf.Clamp01((cache.radius - position.magnitude) / pixelSize + 0.5f);
+                    Color32 result = fill > 0f ? new Color(blockColor.r, blockColor.g, blockColor.b, fill) : Color.clear;
                     // Only full-resolution or fully outside pixels are final and cached; coarser
                     // ones must be refined by later passes.
                     bool final = block == 1 || fill <= 0f;

@@ -29,9 +29,9 @@ public sealed class PreviewCache
         // and 4 pixel caches.
         step = 2f * radius / cells;
         samples = new TileCache<(float height, Biome biome, float lava)>(cells);
-        for (int c = 1; c <= 4; c *= 2)
+        for (int cellsPerPixel = 1; cellsPerPixel <= PreviewView.MAX_ZOOM; cellsPerPixel *= 2)
         {
-            pixels[c] = new TileCache<Color32>(cells / c);
+            pixels[cellsPerPixel] = new TileCache<Color32>(cells / cellsPerPixel);
         }
     }
 

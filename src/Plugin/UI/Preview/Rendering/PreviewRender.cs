@@ -50,9 +50,9 @@ public sealed class PreviewRender
         try
         {
             // One sample per supersampled point, covering the square around the world disk.
-            PreviewGrid valley = new PreviewGrid(size * supersampling, radius);
+            PreviewGrid grid = new PreviewGrid(size * supersampling, radius);
             // Block rows from the top down, a paint pass behind the sampling.
-            for (int blockI = size - 1; blockI >= 0; blockI -= 1)
+            for (int blockRow = size - 1; blockRow >= 0; blockRow -= 1)
             {
                 for (int miniRow = supersampling - 1; miniRow >= 0; miniRow -= 1)
                 {
@@ -61,20 +61,20 @@ public sealed class PreviewRender
                         return;
                     }
 
-                    SampleRow(generator, blockI * supersampling + miniRow, radius, supersampling, valley);
+                    SampleRow(generator, blockRow * supersampling + miniRow, radius, supersampling, grid);
                 }
 
                 // Painting reads neighboring samples, so block row n + 1 is
                 // painted once block row n below it is sampled.
-                if (blockI < size - 1)
+                if (blockRow < size - 1)
                 {
-                    PaintRow(blockI + 1, radius, supersampling, valley, style);
+                    PaintRow(blockRow + 1, radius, supersampling, grid, style);
                 }
             }
 
             // The lowest block row has no row below it, so it is painted once all sampling has
             // ended.
-            PaintRow(0, radius, supersampling, valley, style);
+            PaintRow(0, radius, supersampling, grid, style);
         }
         catch (Exception exception)
         {
@@ -112,13 +112,13 @@ public sealed class PreviewRender
     {
         float half = 0.5f * size;
         // The radius measured in output pixels.
-        float cells = radius / (grid.step * supersampling);
+        float radiusPixels = radius / (grid.step * supersampling);
         for (int blockI = 0; blockI < size; blockI += 1)
         {
-            float pixel = blockI + 0.5f - half;
-            float circle = row + 0.5f - half;
+            float offsetX = blockI + 0.5f - half;
+            float offsetY = row + 0.5f - half;
             // Fill is 1 half a pixel inside the edge and 0 half a pixel outside, linear between.
-            float fill = Mathf.Clamp01(cells - Mathf.Sqrt(pixel * pixel + circle * circle) + 0.5f);
+            float fill = Mathf.Clamp01(radiusPixels - Mathf.Sqrt(offsetX * offsetX + offsetY * offsetY) + 0.5f);
             if (fill <= 0f)
             {
                 // Pixels outside the disk stay fully transparent.

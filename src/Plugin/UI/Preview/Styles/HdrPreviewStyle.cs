@@ -66,7 +66,7 @@ public sealed class HdrPreviewStyle : IPreviewStyle
         Biome biome = grid.Biome(i, row);
         // Biomes missing from the table fall back to the Meadows albedo, matching
         // PreviewPalette.Of.
-        Vector3 albedoColor = albedo.TryGetValue(biome, out Vector3 columnar) ? columnar : meadows;
+        Vector3 albedoColor = albedo.TryGetValue(biome, out Vector3 listed) ? listed : meadows;
 
         Vector2 slope = grid.Gradient(i, row);
         slope *= settings.slopeExaggeration;
