@@ -134,10 +134,10 @@ public class DetailsOverlay : MonoBehaviour
             view = view.Panned(step);
         }
 
-        var in_ = ZInput.GetButtonDown("JoyMapZoomIn");
+        var zoomIn = ZInput.GetButtonDown("JoyMapZoomIn");
 
-        if (in_ || ZInput.GetButtonDown("JoyMapZoomOut"))
-            view = view.Zoomed(512f * Vector2.one, in_);
+        if (zoomIn || ZInput.GetButtonDown("JoyMapZoomOut"))
+            view = view.Zoomed(512f * Vector2.one, zoomIn);
     }
 
     private Vector2 ToPixels(Vector2 local)

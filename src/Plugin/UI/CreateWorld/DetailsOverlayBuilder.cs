@@ -17,7 +17,7 @@ public static class DetailsOverlayBuilder
     /// The 45 is the button row height and 16 covers the two 8-unit gaps below the title and below
     /// the map.
     /// </summary>
-    private const float HEIGHT = MAP_SIZE + 2 * PADDING + TITLE_HEIGHT + 45f + 16f;
+    private const float HEIGHT = MAP_SIZE + 2 * PADDING + TITLE_HEIGHT + Theme.BUTTON_HEIGHT + 16f;
     private const float LOCATIONS_BUTTON_WIDTH = 200f;
 
     public static DetailsOverlay Build(GuiElementPalette palette, Transform root, GameObject locationsHost)
@@ -65,15 +65,15 @@ public static class DetailsOverlayBuilder
 
         // The locations button sits just left of centre and close just right, with 8 units between
         // them.
-        locations.transform.Place(-4f - LOCATIONS_BUTTON_WIDTH / 2f, y, LOCATIONS_BUTTON_WIDTH, 45f);
-        close.transform.Place(4f + 136f / 2f, y, 136f, 45f);
+        locations.transform.Place(-4f - LOCATIONS_BUTTON_WIDTH / 2f, y, LOCATIONS_BUTTON_WIDTH, Theme.BUTTON_HEIGHT);
+        close.transform.Place(4f + Theme.BUTTON_WIDTH / 2f, y, Theme.BUTTON_WIDTH, Theme.BUTTON_HEIGHT);
 
         var note = palette.Label(frame, "LocationsNote", "$wh_preview_locations_lpa");
         note.horizontalAlignment = HorizontalAlignmentOptions.Right;
         note.verticalAlignment = VerticalAlignmentOptions.Middle;
         note.textWrappingMode = TextWrappingModes.Normal;
         note.enableAutoSizing = false;
-        note.fontSize *= 0.75f;
+        note.fontSize *= Theme.SMALL_FONT_SCALE;
         note.raycastTarget = false;
 
         // The note fills from the map's left edge to 8 units short of the locations button.
@@ -81,7 +81,7 @@ public static class DetailsOverlayBuilder
         const float noteMin = -MAP_SIZE / 2f;
         var noteWidth = noteMax - noteMin;
 
-        note.transform.Place(noteMax - noteWidth / 2f, y, noteWidth, 45f);
+        note.transform.Place(noteMax - noteWidth / 2f, y, noteWidth, Theme.BUTTON_HEIGHT);
 
         var layer = locationsHost.AddComponent<LocationsLayer>();
         layer.iconParent = (RectTransform)map.transform;
@@ -89,18 +89,18 @@ public static class DetailsOverlayBuilder
         layer.note = note.gameObject;
         layer.palette = palette;
 
-        var component = overlay.AddComponent<DetailsOverlay>();
+        var details = overlay.AddComponent<DetailsOverlay>();
 
-        component.frame = frame;
-        component.image = image;
-        component.wholeImage = whole;
-        component.input = map.AddComponent<DragAndScroll>();
-        component.group = group;
-        component.ring = ring.gameObject;
-        component.closeButton = close;
-        component.locations = layer;
-        component.Initialize();
+        details.frame = frame;
+        details.image = image;
+        details.wholeImage = whole;
+        details.input = map.AddComponent<DragAndScroll>();
+        details.group = group;
+        details.ring = ring.gameObject;
+        details.closeButton = close;
+        details.locations = layer;
+        details.Initialize();
 
-        return component;
+        return details;
     }
 }

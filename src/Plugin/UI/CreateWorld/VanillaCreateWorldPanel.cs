@@ -47,7 +47,7 @@ namespace Worldhalla.Plugin.UI.CreateWorld
             frame = Object.Instantiate(original.gameObject, shelf);
 
             // Keep only the backing panel: this copy carries vanilla's input fields
-            string[] informOnly = new[]
+            string[] strippedChildren = new[]
             {
                 startup.m_newWorldName.name,
                 startup.m_newWorldSeed.name,
@@ -60,7 +60,7 @@ namespace Worldhalla.Plugin.UI.CreateWorld
             };
             // DestroyImmediate, not Destroy, so the children are gone before Frame can next copy
             // the template.
-            foreach (string name in informOnly)
+            foreach (string name in strippedChildren)
             {
                 Transform child = frame.transform.Find(name);
                 

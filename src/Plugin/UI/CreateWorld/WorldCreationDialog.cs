@@ -303,8 +303,8 @@ namespace Worldhalla.Plugin.UI.CreateWorld
             // fields change later.
             string seed = seedField.text;
             RegisteredGenerator worldgen = SelectedWorldgen;
-            ISettings worldSettings = settings;
-            preview.Request(() => PreviewGeneration.Start(worldgen, seed, worldSettings));
+            ISettings generatorSettings = settings;
+            preview.Request(() => PreviewGeneration.Start(worldgen, seed, generatorSettings));
         }
 
         // Scrolls a long generator description with the gamepad's right stick

@@ -22,7 +22,7 @@ namespace Worldhalla.Plugin.UI.CreateWorld {
     /// Vertical space one description box takes in the column, its height plus the 10 unit gap
     /// every box leaves below itself.
     /// </summary>
-    private const float DESCRIPTION_ROW = DESCRIPTION_HEIGHT + 10f;
+    private const float DESCRIPTION_ROW = DESCRIPTION_HEIGHT + Theme.ROW_GAP;
 
     private const float PANEL_WIDTH = 926f;
     private const float PANEL_HEIGHT = 606f;
@@ -64,21 +64,21 @@ namespace Worldhalla.Plugin.UI.CreateWorld {
       if (nameTip != null) {
         // The tip shares the label row just placed, so it goes back up the 26 units PlaceLabel
         // removed and is right aligned against the left aligned label.
-        Rects.Place(nameTip.transform, COLUMN1_X, y + 26f, COLUMN1_WIDTH, 26f);
+        Rects.Place(nameTip.transform, COLUMN1_X, y + Theme.LABEL_HEIGHT, COLUMN1_WIDTH, Theme.LABEL_HEIGHT);
         nameTip.horizontalAlignment = HorizontalAlignmentOptions.Right;
       }
       PlaceField(name.transform, panel, ICON_BUTTON_SIZE, ref y);
 
       PlaceLabel(palette.Label(panel, "seed", vanilla.SeedLabelKey).transform, ref y);
       seed.transform.SetParent(panel, false);
-      float seedWidth = COLUMN1_WIDTH - ICON_BUTTON_SIZE - 8f;
+      float seedWidth = COLUMN1_WIDTH - ICON_BUTTON_SIZE - Theme.BUTTON_GAP;
       // The seed field gives up one icon width plus an 8 unit gap on its right; with 360 and 35 it
       // is 317 wide and centred 21.5 units left of the column centre.
       Rects.Place(seed.transform, COLUMN1_X - (COLUMN1_WIDTH - seedWidth) / 2f, y, seedWidth, ICON_BUTTON_SIZE);
       dialog.newSeedButton = palette.IconButton(panel, "NewSeed", null);
       // Centred so its right edge meets the column's right edge: -253 + (360 - 35) / 2 = -90.5.
       Rects.Place(dialog.newSeedButton.transform, COLUMN1_X + (COLUMN1_WIDTH - ICON_BUTTON_SIZE) / 2f, y, ICON_BUTTON_SIZE, ICON_BUTTON_SIZE);
-      y -= ICON_BUTTON_SIZE + 10f;
+      y -= ICON_BUTTON_SIZE + Theme.ROW_GAP;
 
       PlaceLabel(palette.Label(panel, "generator", "$wh_generator").transform, ref y);
       dialog.generatorDropdown = palette.Dropdown(panel, "GeneratorDropdown");
@@ -95,7 +95,7 @@ namespace Worldhalla.Plugin.UI.CreateWorld {
 
       // Takes back the 10 unit gap left below the last summary, so the left column's bottom edge
       // is exact.
-      float contentBottom = y + 10f;
+      float contentBottom = y + Theme.ROW_GAP;
       // The square preview tile fills the left column's height less room for the buttons below it
       // and 20 units of spacing, floored to whole units.
       int tileSize = Mathf.FloorToInt(CONTENT_TOP - contentBottom - ICON_BUTTON_SIZE - 20f);
@@ -103,14 +103,14 @@ namespace Worldhalla.Plugin.UI.CreateWorld {
       float tileRight = COLUMN2_RIGHT;
       // Rects.Place takes a centre x, so this is the tile's centre, half its width inside
       // COLUMN2_RIGHT.
-      float tileLeft = tileRight - tileWidth / 2f;
+      float tileCenterX = tileRight - tileWidth / 2f;
 
       y = CONTENT_TOP;
       // y is reset so the tile starts level with the first label; the builder leaves y below the
       // tile for the button row.
-      dialog.tile = PreviewTileBuilder.Build(palette, panel, tileLeft, tileSize, ref y);
+      dialog.tile = PreviewTileBuilder.Build(palette, panel, tileCenterX, tileSize, ref y);
 
-      float buttonSpacing = 8f;
+      float buttonSpacing = Theme.BUTTON_GAP;
       // Done and cancel split the tile width with an 8 unit gap between them, centred either side
       // of the tile's centre.
       float buttonWidth = (tileWidth - buttonSpacing) / 2f;
@@ -118,8 +118,8 @@ namespace Worldhalla.Plugin.UI.CreateWorld {
 
       done.transform.SetParent(panel, false);
       cancel.transform.SetParent(panel, false);
-      Rects.Place(done.transform, tileLeft - buttonCenter, y, buttonWidth, 45f);
-      Rects.Place(cancel.transform, tileLeft + buttonCenter, y, buttonWidth, 45f);
+      Rects.Place(done.transform, tileCenterX - buttonCenter, y, buttonWidth, Theme.BUTTON_HEIGHT);
+      Rects.Place(cancel.transform, tileCenterX + buttonCenter, y, buttonWidth, Theme.BUTTON_HEIGHT);
 
       UIGroupHandler handler = panel.GetComponent<UIGroupHandler>();
       if (handler != null) {
@@ -143,9 +143,9 @@ namespace Worldhalla.Plugin.UI.CreateWorld {
     /// beneath it.
     /// </summary>
     private static void PlaceLabel(Transform label, ref float y) {
-      Rects.Place(label, COLUMN1_X, y, COLUMN1_WIDTH, 26f);
+      Rects.Place(label, COLUMN1_X, y, COLUMN1_WIDTH, Theme.LABEL_HEIGHT);
       label.GetComponent<TMP_Text>().horizontalAlignment = HorizontalAlignmentOptions.Left;
-      y -= 26f;
+      y -= Theme.LABEL_HEIGHT;
     }
 
     /// <summary>
@@ -159,7 +159,7 @@ namespace Worldhalla.Plugin.UI.CreateWorld {
       PlaceLabel(label.transform, ref y);
 
       Button edit = palette.Button(panel, name + "Edit", "$wh_edit", null);
-      Rects.Place(edit.transform, COLUMN1_X + COLUMN1_WIDTH / 2f - EDIT_BUTTON_WIDTH / 2f, rowTop, EDIT_BUTTON_WIDTH, 26f);
+      Rects.Place(edit.transform, COLUMN1_X + COLUMN1_WIDTH / 2f - EDIT_BUTTON_WIDTH / 2f, rowTop, EDIT_BUTTON_WIDTH, Theme.LABEL_HEIGHT);
 
       // The button label comes from the ButtonCreator prefab, which anchors it to the top of its box with a little inset on top.
       // Letting it fill the button gives the same visual result with none, and a one-line translation can no longer wrap onto two lines.
@@ -179,7 +179,7 @@ namespace Worldhalla.Plugin.UI.CreateWorld {
     private static void PlaceField(Transform field, RectTransform panel, float height, ref float y) {
       field.SetParent(panel, false);
       Rects.Place(field, COLUMN1_X, y, COLUMN1_WIDTH, height);
-      y -= height + 10f;
+      y -= height + Theme.ROW_GAP;
     }
 
     private static TMP_Text NewSummary(GuiElementPalette palette, RectTransform panel, string name, ref float y) {
@@ -207,7 +207,7 @@ namespace Worldhalla.Plugin.UI.CreateWorld {
         container = container.parent;
       }
       Rects.Place(container, COLUMN1_X, y, COLUMN1_WIDTH, height);
-      y -= height + 10f;
+      y -= height + Theme.ROW_GAP;
     }
   }
 }

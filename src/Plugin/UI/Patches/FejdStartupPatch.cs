@@ -72,12 +72,12 @@ public static class FejdStartupPatch
     {
         // Both messages are taken here even when unused, so a stale one cannot surface on a later
         // error.
-        var topic = ZNetPatch.TakeRefusalMessage();
+        var refusal = ZNetPatch.TakeRefusalMessage();
         var message = WorldGeneratorPatch.TakeFailureMessage();
         var status = statusOverride == ZNet.ConnectionStatus.None ? ZNet.GetConnectionStatus() : statusOverride;
 
-        if (topic is not null && status == ZNet.ConnectionStatus.ErrorVersion)
-            __instance.m_connectionFailedError.text = topic;
+        if (refusal is not null && status == ZNet.ConnectionStatus.ErrorVersion)
+            __instance.m_connectionFailedError.text = refusal;
 
         // A load failure message wins over a version refusal, since it is written second.
         if (message is not null && ZNet.m_loadError)

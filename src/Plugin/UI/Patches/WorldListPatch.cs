@@ -122,9 +122,9 @@ public static class WorldListPatch
         // information is kept.
         if (tooltip.m_text != "")
         {
-            var serialization = tooltip.m_topic != "" ? FormatAsTopic(tooltip, tooltip.m_topic) : "";
+            var topic = tooltip.m_topic != "" ? FormatAsTopic(tooltip, tooltip.m_topic) : "";
 
-            text += "\n\n" + serialization + tooltip.m_text;
+            text += "\n\n" + topic + tooltip.m_text;
         }
 
         // With the source info panel open the tooltip uses the secondary anchor so it does not

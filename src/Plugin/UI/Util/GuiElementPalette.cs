@@ -172,16 +172,16 @@ namespace Worldhalla.Plugin.UI.Util
             rect.offsetMin = rect.offsetMax = Vector2.zero;
             text.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
-            var rectParent = (RectTransform)rect.parent;
+            var viewport = (RectTransform)rect.parent;
             // The text's parent becomes the viewport, and the mask clips the overflowing text to
             // it.
-            if (rectParent.GetComponent<RectMask2D>() == null)
-                rectParent.gameObject.AddComponent<RectMask2D>();
+            if (viewport.GetComponent<RectMask2D>() == null)
+                viewport.gameObject.AddComponent<RectMask2D>();
 
             // Vanilla scrollbar
-            var parentParent = rectParent.parent;
+            var grandparent = viewport.parent;
             // Placed on the grandparent, beside the viewport, so the mask does not clip it.
-            var scrollbar = Instantiate(this.scrollbar, parentParent, "Scrollbar");
+            var scrollbar = Instantiate(this.scrollbar, grandparent, "Scrollbar");
             var scrollbarRect = (RectTransform)scrollbar.transform;
 
             // The width is read before the anchors change, while the rect still has the template's
@@ -196,8 +196,8 @@ namespace Worldhalla.Plugin.UI.Util
             // A right margin as wide as the scrollbar keeps the text from running underneath it.
             text.margin += new Vector4(0, 0, scrollWidth, 0);
 
-            var view = parentParent.gameObject.AddComponent<ScrollRect>();
-            view.viewport = rectParent;
+            var view = grandparent.gameObject.AddComponent<ScrollRect>();
+            view.viewport = viewport;
             view.content = rect;
             view.horizontal = false;
             view.vertical = true;
@@ -249,10 +249,10 @@ namespace Worldhalla.Plugin.UI.Util
         /// <summary> Raw image showing <paramref name="texture"/>, not a raycast target unless asked. </summary>
         public static RawImage RawImage(Transform parent, string name, Texture texture, bool raycastTarget = false)
         {
-            var obj = new GameObject(name, typeof(RectTransform), typeof(RawImage));
-            obj.transform.SetParent(parent, worldPositionStays: false);
+            var imageObject = new GameObject(name, typeof(RectTransform), typeof(RawImage));
+            imageObject.transform.SetParent(parent, worldPositionStays: false);
 
-            RawImage image = obj.GetComponent<RawImage>();
+            RawImage image = imageObject.GetComponent<RawImage>();
             image.texture = texture;
             image.raycastTarget = raycastTarget;
             return image;
@@ -341,7 +341,7 @@ namespace Worldhalla.Plugin.UI.Util
             text.enableAutoSizing = false;
             // Set after auto sizing is disabled, so the smaller size is not overridden; three
             // quarters of the source field's size.
-            text.fontSize *= 0.75f;
+            text.fontSize *= Theme.SMALL_FONT_SCALE;
         }
 
         private static void SetGamepadButton(Button copy, string? gamepadButton)

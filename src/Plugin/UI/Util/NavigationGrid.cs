@@ -56,7 +56,7 @@ public sealed class NavigationGrid
         // rather than jumping to the other end of the next column.
         float height = cells[index].transform.position.y;
         return columns[next]
-            .SelectMany(cell => cell)
+            .SelectMany(rowCells => rowCells)
             .Where(IsUsable)
             .OrderBy(cell => Mathf.Abs(cell.transform.position.y - height))
             .FirstOrDefault();

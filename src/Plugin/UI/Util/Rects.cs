@@ -35,7 +35,7 @@ public static class Rects
     // fits is left exactly as laid out, so the pixel coordinates above keep their meaning.
     public static void ScaleToFit(this RectTransform frame, RectTransform screen)
     {
-        var available = screen.rect.size * 0.95f;
+        var available = screen.rect.size * Theme.OVERLAY_SCREEN_FRACTION;
         var size = frame.sizeDelta;
         // The scale is capped at 1 so it never enlarges. A zero sizeDelta would divide by zero and
         // yield infinity, which the Min then caps to 1.

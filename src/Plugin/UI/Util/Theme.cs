@@ -18,8 +18,7 @@ public static class Theme
     public const float ERROR_FONT_SCALE = 0.8f;
 
     /// <summary>
-    /// This matches the 0.95 hard-coded in Rects.ScaleToFit; changing only one lets them drift
-    /// apart.
+    /// The share of the overlay's width and height that Rects.ScaleToFit fits a frame into.
     /// </summary>
     public const float OVERLAY_SCREEN_FRACTION = 0.95f;
 
