@@ -189,12 +189,12 @@ public class WorldCreationDialog : MonoBehaviour
 		{
 			// Dropdown entry 0 is the built-in "Valheim" option, so generator indices are shifted
 			// by one. A null result means that option is selected or the value is out of range.
-			int num = generatorDropdown.value - 1;
-			if (num < 0 || num >= generators.Count)
+			int index = generatorDropdown.value - 1;
+			if (index < 0 || index >= generators.Count)
 			{
 				return null;
 			}
-			return generators[num];
+			return generators[index];
 		}
 	}
 
@@ -268,8 +268,8 @@ public class WorldCreationDialog : MonoBehaviour
 		// The option list must keep the same order as `generators` so that SelectedWorldgen's
 		// minus-one mapping holds. The `<noparse>` tags stop a generator's name or GUID from being
 		// read as TextMeshPro rich-text markup.
-		generatorDropdown.AddOptions(new string[1] { "Valheim" }.Concat(from generator in generators
-			select "<noparse>" + generator.Name + "</noparse> <color=#8a8a8a>(<noparse>" + generator.Guid + "</noparse>)</color>").ToList());
+		generatorDropdown.AddOptions(new string[1] { VANILLA_OPTION }.Concat(from generator in generators
+			select "<noparse>" + generator.Name + "</noparse> <color=" + GUID_COLOR + ">(<noparse>" + generator.Guid + "</noparse>)</color>").ToList());
 		// Sets the value without raising the change event. OnGeneratorChanged is called explicitly
 		// at the end, after the session has been reset.
 		generatorDropdown.SetValueWithoutNotify(0);
@@ -316,7 +316,7 @@ public class WorldCreationDialog : MonoBehaviour
 	{
 		// This is the seed debounce, 0.5 s after the last keystroke. It uses unscaled time so it
 		// still fires when the game's time scale is zero.
-		if (seedChangedAt.HasValue && UnityEngine.Time.unscaledTime - seedChangedAt.Value >= 0.5f)
+		if (seedChangedAt.HasValue && UnityEngine.Time.unscaledTime - seedChangedAt.Value >= SEED_DEBOUNCE_SECONDS)
 		{
 			seedChangedAt = null;
 			RequestPreview();
@@ -347,7 +347,7 @@ public class WorldCreationDialog : MonoBehaviour
 	{
 		Worldhalla.Plugin.Core.RegisteredGenerator registeredGenerator = SelectedWorldgen;
 		settings = registeredGenerator?.DefaultSettings;
-		generatorDescription.content.GetComponent<TMP_Text>().text = ((registeredGenerator != null) ? registeredGenerator.Description : Translations.Get("$wh_vanilla_description"));
+		generatorDescription.content.GetComponent<TMP_Text>().text = ((registeredGenerator != null) ? registeredGenerator.Description : Translations.Get(VANILLA_DESCRIPTION));
 		generatorDescription.content.anchoredPosition = UnityEngine.Vector2.zero;
 		worldSettingsSummary.text = "";
 		generatorSettingsSummary.text = settings?.Summary() ?? "";
@@ -417,7 +417,7 @@ public class WorldCreationDialog : MonoBehaviour
 			{
 				// The spoiler warning is shown until it is accepted once per session. After that,
 				// revealing skips the popup.
-				UnifiedPopup.Push(new YesNoPopup(Translations.Get("$wh_spoiler_header"), Translations.Get("$wh_spoiler_text"), delegate
+				UnifiedPopup.Push(new YesNoPopup(Translations.Get(SPOILER_HEADER), Translations.Get(SPOILER_TEXT), delegate
 				{
 					UnifiedPopup.Pop();
 					spoilerAccepted = true;
@@ -460,10 +460,10 @@ public class WorldCreationDialog : MonoBehaviour
 		locationsNote.SetActive(!LocationsSimulable);
 		// Scales the frame to fit 95% of the overlay and never enlarges it. Example: a 1000×800
 		// overlay gives 950×760; for a 1024×1024 frame that is min(1, 0.93, 0.74) = 0.74.
-		Vector2 vector = ((RectTransform)detailsOverlay.transform).rect.size * 0.95f;
+		Vector2 available = ((RectTransform)detailsOverlay.transform).rect.size * DETAILS_SCREEN_FRACTION;
 		Vector2 sizeDelta = detailsFrame.sizeDelta;
-		float num = Mathf.Min(1f, vector.x / sizeDelta.x, vector.y / sizeDelta.y);
-		detailsFrame.localScale = new Vector3(num, num, 1f);
+		float scale = Mathf.Min(1f, available.x / sizeDelta.x, available.y / sizeDelta.y);
+		detailsFrame.localScale = new Vector3(scale, scale, 1f);
 		detailsView = PreviewView.Whole;
 		gamepadPan = Vector2.zero;
 		detailsOverlay.SetActive(value: true);
@@ -516,42 +516,41 @@ public class WorldCreationDialog : MonoBehaviour
 		{
 			return;
 		}
-		foreach (Placed item in placed)
+		foreach (Placed location in placed)
 		{
-			GameObject gameObject = new GameObject(item.name, typeof(RectTransform), typeof(RawImage));
-			gameObject.transform.SetParent(detailsInput.transform, worldPositionStays: false);
-			RawImage component = gameObject.GetComponent<RawImage>();
-			component.texture = item.icon;
-			component.raycastTarget = false;
-			RectTransform rectTransform = component.rectTransform;
+			GameObject iconObject = new GameObject(location.name, typeof(RectTransform), typeof(RawImage));
+			iconObject.transform.SetParent(detailsInput.transform, worldPositionStays: false);
+			RawImage image = iconObject.GetComponent<RawImage>();
+			image.texture = location.icon;
+			image.raycastTarget = false;
+			RectTransform rectTransform = image.rectTransform;
 			rectTransform.sizeDelta = 40.32f * Vector2.one;
 			// The position comes from the anchors, which PlaceLocationIcons sets every frame.
 			rectTransform.anchoredPosition = Vector2.zero;
-			locationIcons.Add((rect: rectTransform, position: item.position));
-			if (item.caption != null)
+			locationIcons.Add((rect: rectTransform, position: location.position));
+			if (location.caption != null)
 			{
-				AddCaption(rectTransform, item.caption);
+				AddCaption(rectTransform, location.caption);
 			}
 		}
 	}
 
 	private void AddCaption(RectTransform icon, string text)
 	{
-		TMP_Text tMP_Text = palette.Label(icon, "Caption");
-		tMP_Text.fontSharedMaterial = CaptionMaterial(tMP_Text);
-		tMP_Text.text = text;
-		tMP_Text.fontSize = 16f;
-		tMP_Text.horizontalAlignment = HorizontalAlignmentOptions.Center;
-		tMP_Text.verticalAlignment = VerticalAlignmentOptions.Top;
-		tMP_Text.textWrappingMode = TextWrappingModes.NoWrap;
-		tMP_Text.raycastTarget = false;
-		RectTransform rectTransform = tMP_Text.rectTransform;
+		TMP_Text caption = palette.Label(icon, "Caption");
+		caption.fontSharedMaterial = CaptionMaterial(caption);
+		caption.text = text;
+		caption.fontSize = CAPTION_FONT_SIZE;
+		caption.horizontalAlignment = HorizontalAlignmentOptions.Center;
+		caption.verticalAlignment = VerticalAlignmentOptions.Top;
+		caption.textWrappingMode = TextWrappingModes.NoWrap;
+		caption.raycastTarget = false;
+		RectTransform rectTransform = caption.rectTransform;
 		// The caption hangs below the icon: it is anchored at the icon's bottom centre, with its
 		// pivot on its own top edge.
-		Vector2 vector = (rectTransform.anchorMax = new Vector2(0.5f, 0f));
-		rectTransform.anchorMin = vector;
+		rectTransform.anchorMin = rectTransform.anchorMax = new Vector2(0.5f, 0f);
 		rectTransform.pivot = new Vector2(0.5f, 1f);
-		rectTransform.sizeDelta = new Vector2(240f, 24f);
+		rectTransform.sizeDelta = new Vector2(CAPTION_WIDTH, 24f);
 		rectTransform.anchoredPosition = Vector2.zero;
 	}
 
@@ -565,7 +564,7 @@ public class WorldCreationDialog : MonoBehaviour
 		}
 		captionMaterial = new Material(caption.fontSharedMaterial);
 		captionMaterial.SetFloat(ShaderUtilities.ID_FaceDilate, 0.35f);
-		captionMaterial.SetFloat(ShaderUtilities.ID_OutlineWidth, 0.35f);
+		captionMaterial.SetFloat(ShaderUtilities.ID_OutlineWidth, CAPTION_OUTLINE_WIDTH);
 		captionMaterial.SetColor(ShaderUtilities.ID_OutlineColor, IconOutline.Ink);
 		return captionMaterial;
 	}
@@ -589,14 +588,14 @@ public class WorldCreationDialog : MonoBehaviour
 			ClearLocationIcons();
 			return;
 		}
-		float value = preview.WorldRadius.Value;
+		float worldRadius = preview.WorldRadius.Value;
 		foreach (var locationIcon in locationIcons)
 		{
-			RectTransform item = locationIcon.rect;
-			Vector3 item2 = locationIcon.position;
+			RectTransform rect = locationIcon.rect;
+			Vector3 position = locationIcon.position;
 			// Locations lie on the horizontal plane, so world x and z map to the map's two axes.
-			Vector2 vector = detailsView.Normalized(new Vector2(item2.x, item2.z), value);
-			item.anchorMin = (item.anchorMax = vector);
+			Vector2 anchor = detailsView.Normalized(new Vector2(position.x, position.z), worldRadius);
+			rect.anchorMin = (rect.anchorMax = anchor);
 		}
 	}
 
@@ -626,20 +625,20 @@ public class WorldCreationDialog : MonoBehaviour
 			return;
 		}
 		Vector2 joyLeftStick = GetJoyLeftStick();
-		if (joyLeftStick.magnitude > 0.2f)
+		if (joyLeftStick.magnitude > GAMEPAD_DEAD_ZONE)
 		{
 			// Fractional movement accumulates and only whole pixels are panned; the remainder
 			// carries over. Example: full stick at 1/60 s adds 10 px with no remainder, and 0.5
 			// stick adds 5 px.
-			gamepadPan -= joyLeftStick * (600f * Time.unscaledDeltaTime);
-			Vector2 vector = new Vector2(Mathf.Round(gamepadPan.x), Mathf.Round(gamepadPan.y));
-			gamepadPan -= vector;
-			detailsView = detailsView.Panned(vector);
+			gamepadPan -= joyLeftStick * (GAMEPAD_PAN_PIXELS_PER_SECOND * Time.unscaledDeltaTime);
+			Vector2 wholePixels = new Vector2(Mathf.Round(gamepadPan.x), Mathf.Round(gamepadPan.y));
+			gamepadPan -= wholePixels;
+			detailsView = detailsView.Panned(wholePixels);
 		}
-		bool buttonDown = GetButtonDown("JoyMapZoomIn");
-		if (buttonDown || GetButtonDown("JoyMapZoomOut"))
+		bool zoomIn = GetButtonDown("JoyMapZoomIn");
+		if (zoomIn || GetButtonDown("JoyMapZoomOut"))
 		{
-			detailsView = detailsView.Zoomed(512f * Vector2.one, buttonDown);
+			detailsView = detailsView.Zoomed(512f * Vector2.one, zoomIn);
 		}
 	}
 
@@ -654,14 +653,14 @@ public class WorldCreationDialog : MonoBehaviour
 		float joyRightStickY = GetJoyRightStickY();
 		// This is the scrollable height. When the content fits the viewport it is zero or less,
 		// and nothing scrolls.
-		float num = generatorDescription.content.rect.height - generatorDescription.viewport.rect.height;
-		if (Mathf.Abs(joyRightStickY) > 0.2f && num > 0f)
+		float scrollable = generatorDescription.content.rect.height - generatorDescription.viewport.rect.height;
+		if (Mathf.Abs(joyRightStickY) > GAMEPAD_DEAD_ZONE && scrollable > 0f)
 		{
 			// Dividing by the scrollable height keeps the speed at 150 px/s whatever the text
 			// length. Example: 600 px of content in a 400 px viewport at 1/60 s moves 2.5 px,
 			// which is 0.0125.
-			float num2 = joyRightStickY * 150f * Time.unscaledDeltaTime / num;
-			generatorDescription.verticalNormalizedPosition = Mathf.Clamp01(generatorDescription.verticalNormalizedPosition - num2);
+			float step = joyRightStickY * GAMEPAD_SCROLL_PIXELS_PER_SECOND * Time.unscaledDeltaTime / scrollable;
+			generatorDescription.verticalNormalizedPosition = Mathf.Clamp01(generatorDescription.verticalNormalizedPosition - step);
 		}
 	}
 
@@ -692,7 +691,7 @@ public class WorldCreationDialog : MonoBehaviour
 	{
 		WorldPreview.Phase currentPhase = preview.CurrentPhase;
 		// "Busy" means a generation is running or a debounced seed change is still pending.
-		bool flag = revealed && (currentPhase == WorldPreview.Phase.Generating || seedChangedAt.HasValue);
+		bool busy = revealed && (currentPhase == WorldPreview.Phase.Generating || seedChangedAt.HasValue);
 		PreviewRender main = preview.Main;
 		if (main != null && (currentPhase == WorldPreview.Phase.Generating || currentPhase == WorldPreview.Phase.Showing))
 		{
@@ -703,20 +702,20 @@ public class WorldCreationDialog : MonoBehaviour
 		{
 			previewImage.texture = discTexture;
 		}
-		previewLabel.text = Translations.Get(revealed ? (flag ? "$wh_preview_generating" : ((currentPhase == WorldPreview.Phase.Failed) ? "$wh_preview_failed" : "")) : "$wh_preview_click_to_reveal");
+		previewLabel.text = Translations.Get(revealed ? (busy ? GENERATING : ((currentPhase == WorldPreview.Phase.Failed) ? FAILED : "")) : CLICK_TO_REVEAL);
 		// A bar is shown when progress is known; otherwise the spinner turns.
-		float? num = (flag ? preview.GenerationProgress : null);
-		progress.SetActive(num.HasValue);
-		if (num.HasValue)
+		float? generationProgress = (busy ? preview.GenerationProgress : null);
+		progress.SetActive(generationProgress.HasValue);
+		if (generationProgress.HasValue)
 		{
-			float value = num.Value;
-			progressFill.fillAmount = value;
-			progressPercent.text = string.Format("{0}%", Mathf.FloorToInt(value * 100f));
+			float fraction = generationProgress.Value;
+			progressFill.fillAmount = fraction;
+			progressPercent.text = string.Format("{0}%", Mathf.FloorToInt(fraction * 100f));
 		}
-		spinner.gameObject.SetActive(flag && !num.HasValue);
-		if (flag && !num.HasValue)
+		spinner.gameObject.SetActive(busy && !generationProgress.HasValue);
+		if (busy && !generationProgress.HasValue)
 		{
-			spinner.Rotate(0f, 0f, -270f * Time.unscaledDeltaTime);
+			spinner.Rotate(0f, 0f, SPINNER_DEGREES_PER_SECOND * Time.unscaledDeltaTime);
 		}
 	}
 
@@ -768,7 +767,7 @@ public class WorldCreationDialog : MonoBehaviour
 		detailsButton.interactable = revealed && preview.CanShowDetails;
 		// Allowed only once per generation, and only when placement can be simulated.
 		locationsButton.interactable = LocationsSimulable && preview.Generator != null && preview.Generator != simulatedGenerator;
-		locationsLabel.text = ((simulationProgress != null) ? Translations.Get("$wh_preview_locations_progress", Mathf.FloorToInt(simulationProgress.Fraction * 100f).ToString()) : Translations.Get("$wh_preview_locations"));
+		locationsLabel.text = ((simulationProgress != null) ? Translations.Get(LOCATIONS_PROGRESS, Mathf.FloorToInt(simulationProgress.Fraction * 100f).ToString()) : Translations.Get(LOCATIONS));
 		worldSettingsButton.interactable = selectedWorldgen != null;
 		// Greyed out for the built-in option and for generators without a settings handler.
 		generatorSettingsButton.interactable = ((selectedWorldgen != null) ? selectedWorldgen.SettingsHandler : null) != null;

@@ -129,20 +129,20 @@ namespace Worldhalla.Plugin.UI
 
             // The preview is square and as tall as the left column leaves room for
             // above the action buttons, so both columns end together.
-            var left = y + ROW_GAP;
+            var leftBottom = y + ROW_GAP;
             // The right column's bottom must sit 55 higher than the left column's, which is room
             // for the 45-high action buttons plus one 10 gap below the preview.
-            var rightBottom = left + 55f;
+            var rightBottom = leftBottom + 55f;
             // The preview's side is the height from the content top down to that point. It is
             // floored to an int because the disc and ring textures are built at that many pixels a
             // side.
-            var buttonsHeight = Mathf.FloorToInt(CONTENT_TOP - rightBottom);
-            var art = (float)buttonsHeight;
+            var artSize = Mathf.FloorToInt(CONTENT_TOP - rightBottom);
+            var art = (float)artSize;
             // This is the preview's center x, not its left edge. It keeps the preview's right edge
             // on COLUMN2_RIGHT, and every control under the preview is centered on it.
-            var artLeft = COLUMN2_RIGHT - art / 2;
+            var artCenterX = COLUMN2_RIGHT - art / 2;
             y = CONTENT_TOP;
-            BuildPreview(dialog, panel, palette, artLeft, buttonsHeight, ref y);
+            BuildPreview(dialog, panel, palette, artCenterX, artSize, ref y);
             // After BuildPreview, y is the preview's bottom minus ROW_GAP, so adding the gap back
             // gives the preview's bottom edge.
             var below = y + ROW_GAP;
@@ -150,9 +150,9 @@ namespace Worldhalla.Plugin.UI
             // Each icon button's top is one button height above the preview's bottom, so it sits
             // inside the preview's lower corner. This one's left edge is on the preview's left
             // edge; the next one mirrors it on the right.
-            Place(dialog.hideButton.transform, artLeft - (art - ICON_BUTTON_SIZE) / 2, below + ICON_BUTTON_SIZE, ICON_BUTTON_SIZE, ICON_BUTTON_SIZE);
+            Place(dialog.hideButton.transform, artCenterX - (art - ICON_BUTTON_SIZE) / 2, below + ICON_BUTTON_SIZE, ICON_BUTTON_SIZE, ICON_BUTTON_SIZE);
             dialog.detailsButton = palette.IconButton(panel, "PreviewDetails", Icons.Magnifier);
-            Place(dialog.detailsButton.transform, artLeft + (art - ICON_BUTTON_SIZE) / 2, below + ICON_BUTTON_SIZE, ICON_BUTTON_SIZE, ICON_BUTTON_SIZE);
+            Place(dialog.detailsButton.transform, artCenterX + (art - ICON_BUTTON_SIZE) / 2, below + ICON_BUTTON_SIZE, ICON_BUTTON_SIZE, ICON_BUTTON_SIZE);
 
             // The done and cancel buttons under the art, each half its width
             // less the gap between them.
@@ -165,8 +165,8 @@ namespace Worldhalla.Plugin.UI
             cancelButton.transform.SetParent(panel, false);
             // At this point y is still the preview's bottom minus ROW_GAP, so the buttons start
             // one gap below the preview.
-            Place(doneButton.transform, artLeft - quarter, y, half, MAIN_BUTTON_HEIGHT);
-            Place(cancelButton.transform, artLeft + quarter, y, half, MAIN_BUTTON_HEIGHT);
+            Place(doneButton.transform, artCenterX - quarter, y, half, MAIN_BUTTON_HEIGHT);
+            Place(cancelButton.transform, artCenterX + quarter, y, half, MAIN_BUTTON_HEIGHT);
 
             // The default gamepad element takes the initial controller selection.
             var panelGroup = panel.GetComponent<UIGroupHandler>();
