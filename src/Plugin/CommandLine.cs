@@ -64,10 +64,10 @@ namespace Worldhalla.Plugin
 
             // Settings alone would have no generator to interpret them, so they are rejected at
             // startup.
-            if (options?.settings is not null && options.worldgenGuid is null)
+            if (options.settings is not null && options.worldgenGuid is null)
                 throw new ServerStartupException($"'{PREFIX} settings' needs a worldgen to apply to, pass one with '{PREFIX} guid'");
 
-            return options!;
+            return options;
         }
 
         /// <summary>

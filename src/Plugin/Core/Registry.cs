@@ -111,7 +111,7 @@ namespace Worldhalla.Plugin.Core {
       catch (ReflectionTypeLoadException e) {
         // Types that failed to load come back as null entries and are skipped, so one broken type
         // does not hide the others.
-        return e.Types.Where(type => type != null).Select(type => type);
+        return e.Types.Where(type => type != null);
       }
       catch (Exception e) {
         Logger.LogError("Could not read types from '" + assembly.GetName().Name + "': " + e.Message);

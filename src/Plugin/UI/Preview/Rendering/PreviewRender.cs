@@ -127,13 +127,11 @@ public sealed class PreviewRender
             else
             {
                 Color block = Color.clear;
-                for (int dx = 0; dx < supersampling; dx += 1)
+                for (int dy = 0; dy < supersampling; dy += 1)
                 {
-                    for (int dy = 0; dy < supersampling; dy += 1)
+                    for (int dx = 0; dx < supersampling; dx += 1)
                     {
-                        // dx walks rows and dy columns here; the loops cover the same
-                        // supersampling² points either way.
-                        block += style.Paint(grid, blockI * supersampling + dy, row * supersampling + dx);
+                        block += style.Paint(grid, blockI * supersampling + dx, row * supersampling + dy);
                     }
                 }
 
